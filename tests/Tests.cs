@@ -12,12 +12,12 @@ public unsafe class Tests {
     private static readonly string Drivers;
     
     static Tests() {
-        string windir = Path.Combine(Path.GetTempPath(), "belvavia-" + Guid.NewGuid().ToString("N"), "win");
+        string windir = Path.Combine(AppContext.BaseDirectory, "win");
         Drivers = windir + @"\System32\spool\drivers\w32x86\3\";
         string built = Path.Combine(AppContext.BaseDirectory, "driver");
         Directory.CreateDirectory(Path.Combine(Drivers, "fr"));
-        File.Copy(Path.Combine(built, "SampleDriver.dll"), Path.Combine(Drivers, "SampleDriver.dll"));
-        File.Copy(Path.Combine(built, "fr", "SampleDriver.resources.dll"), Path.Combine(Drivers, "fr", "SampleDriver.resources.fr.dll"));
+        File.Copy(Path.Combine(built, "SampleDriver.dll"), Path.Combine(Drivers, "SampleDriver.dll"), true);
+        File.Copy(Path.Combine(built, "fr", "SampleDriver.resources.dll"), Path.Combine(Drivers, "fr", "SampleDriver.resources.fr.dll"), true);
         // Empty files: loading one throws a BadImageFormatException that names the file chosen.
         File.WriteAllText(Path.Combine(Drivers, "fr", "Zh.resources.zh-tw.dll"), "");
         File.WriteAllText(Path.Combine(Drivers, "Fr.resources.en.dll"), "");
