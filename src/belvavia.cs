@@ -59,9 +59,9 @@ namespace DriverAssemblyResolver {
         
         private static string ContainsAssembly(string assembly) {
             for (int i=0; i < m_assemblyList.Count; i++) {
-                // Any path that ends with the name matches, including ones in subfolders. The
+                // A file named exactly "<assembly>.dll" matches, including ones in subfolders. The
                 // first match in the GetFiles order wins.
-                if (m_assemblyList[i].EndsWith(assembly + ".dll")) {
+                if (System.IO.Path.GetFileName(m_assemblyList[i]).Equals(assembly + ".dll")) {
                     return m_assemblyList[i];
                 }
             }

@@ -76,6 +76,8 @@ public unsafe class Tests {
     [Fact]
     public void ResolvesNothingWithoutFile() {
         Assert.Null(FusionAssemblyResolve.ResolveAssembly(null, new ResolveEventArgs("Missing")));
+        // "Driver" is only a suffix of SampleDriver.dll's name.
+        Assert.Null(FusionAssemblyResolve.ResolveAssembly(null, new ResolveEventArgs("Driver")));
         Assert.Null(FusionAssemblyResolve.ResolveAssembly(null, new ResolveEventArgs("None.resources, Culture=fr-FR")));
     }
     
