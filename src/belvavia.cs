@@ -65,7 +65,7 @@ namespace DriverAssemblyResolver {
                     return m_assemblyList[i];
                 }
             }
-            return ((string)(null));
+            return null;
         }
         
         private static string ResolveResourceCulture(System.Reflection.AssemblyName name) {
@@ -115,8 +115,6 @@ namespace DriverAssemblyResolver {
             object value;
             System.Reflection.AssemblyName assemblyName = assembly.GetName();
             
-            System.Exception exception = null;
-            
             try {
                 // The type is expected in a namespace named after its assembly
                 type = assembly.GetType(assemblyName.Name + "." + typeName, true);
@@ -138,16 +136,13 @@ namespace DriverAssemblyResolver {
                 Instances.Add(*instance, wrapper);
             }
             catch (System.Exception e) {
-                exception = e;
-                MarshalException(exception);
+                MarshalException(e);
             }
         }
         
         public static object Invoke(int instance, string methodName, object[] args) {
             System.Reflection.MethodInfo methodInfo = null;
             object value;
-            
-            System.Exception exception = null;
             
             try {
                 // A handle that is not present throws KeyNotFoundException. Overloaded method
@@ -170,8 +165,7 @@ namespace DriverAssemblyResolver {
                 return value;
             }
             catch (System.Exception e) {
-                exception = e;
-                MarshalException(exception);
+                MarshalException(e);
             }
             
             return null;
