@@ -25,9 +25,9 @@ namespace DriverAssemblyResolver {
         
         public static void PrecacheAssemblies() {
             // System32 driver folder
-            string localized = "w32x86";
+            string architecture = "w32x86";
             // Subfolders are searched too. GetFiles throws if this folder does not exist.
-            string driversPath = System.Environment.ExpandEnvironmentVariables(@"%WINDIR%\System32\spool\drivers\" + localized + @"\3\");
+            string driversPath = System.Environment.ExpandEnvironmentVariables(@"%WINDIR%\System32\spool\drivers\" + architecture + @"\3\");
             // Add list of managed assemblies
             m_assemblyList = new System.Collections.Generic.List<string>(System.IO.Directory.GetFiles(driversPath, "*.dll", System.IO.SearchOption.AllDirectories));
         }
@@ -53,8 +53,8 @@ namespace DriverAssemblyResolver {
         }
         
         private static string GetDriversFolder() {
-            string localized = "w32x86";
-            return  System.Environment.ExpandEnvironmentVariables(@"%WINDIR%\System32\spool\drivers\" + localized + @"\3\");
+            string architecture = "w32x86";
+            return  System.Environment.ExpandEnvironmentVariables(@"%WINDIR%\System32\spool\drivers\" + architecture + @"\3\");
         }
         
         private static string ContainsAssembly(string assembly) {
