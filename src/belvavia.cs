@@ -147,7 +147,7 @@ namespace DriverAssemblyResolver {
             try {
                 // A handle that is not present throws KeyNotFoundException. Overloaded method
                 // names make GetMethod throw. Either exception is marshalled and null is returned.
-                methodInfo = Instances[instance].First.GetMethod(methodName);
+                methodInfo = Instances[instance].Type.GetMethod(methodName);
                 
                 // An unknown method name is not an error; it simply yields null.
                 if ((methodInfo == null)) {
@@ -155,10 +155,10 @@ namespace DriverAssemblyResolver {
                 }
                 else {
                     if ((args == null)) {
-                        value = methodInfo.Invoke(Instances[instance].Second, null);
+                        value = methodInfo.Invoke(Instances[instance].Target, null);
                     }
                     else {
-                        value = methodInfo.Invoke(Instances[instance].Second, args);
+                        value = methodInfo.Invoke(Instances[instance].Target, args);
                     }
                 }
                 
@@ -174,19 +174,19 @@ namespace DriverAssemblyResolver {
         public static void Dereference(int instance) {
             // The key stays in Instances with a null entry, so a later Invoke on this handle
             // throws and goes through MarshalException, returning null.
-            Instances[instance].Second = null;
+            Instances[instance].Target = null;
             Instances[instance] = null;
         }
     }
     
     internal class InstanceEntry {
-        public System.Type First;
+        public System.Type Type;
         
-        public object Second;
+        public object Target;
         
-        public InstanceEntry(System.Type first, object second) {
-            First = first;
-            Second = second;
+        public InstanceEntry(System.Type type, object target) {
+            Type = type;
+            Target = target;
         }
     }
 }
